@@ -43,11 +43,11 @@ namespace PclInstaller {
 
         public MainForm() {
             Text = "PCL 我的世界启动器 - 一键安装  v2.12";
-            ClientSize = new Size(620, 548);
+            ClientSize = new Size(620, 582);
             StartPosition = FormStartPosition.CenterScreen;
             FormBorderStyle = FormBorderStyle.Sizable;
             MaximizeBox = true;
-            MinimumSize = new Size(640, 560);
+            MinimumSize = new Size(640, 594);
             AutoScaleMode = AutoScaleMode.Dpi;
             AutoScaleDimensions = new SizeF(96f, 96f);
             FontName = Core.PickFontFamily();
@@ -188,6 +188,14 @@ namespace PclInstaller {
             btnUninstall.Click += new EventHandler(btnUninstall_Click);
             Controls.Add(btnUninstall);
 
+            Button btnDownloadOnly = new Button();
+            btnDownloadOnly.Text = "只下载，不安装";
+            btnDownloadOnly.Location = new Point(424, 456);
+            btnDownloadOnly.Size = new Size(170, 30);
+            btnDownloadOnly.Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
+            btnDownloadOnly.Click += new EventHandler(btnDownloadOnly_Click);
+            Controls.Add(btnDownloadOnly);
+
             btnSite = new Button();
             btnSite.Text = "去官网下载";
             btnSite.Location = new Point(24, 490);
@@ -211,6 +219,14 @@ namespace PclInstaller {
             btnDiagExport.Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
             btnDiagExport.Click += new EventHandler(btnDiagExport_Click);
             Controls.Add(btnDiagExport);
+
+            Button btnLocal = new Button();
+            btnLocal.Text = "② 用我下载的 PCL 压缩包安装";
+            btnLocal.Location = new Point(24, 524);
+            btnLocal.Size = new Size(310, 30);
+            btnLocal.Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
+            btnLocal.Click += new EventHandler(btnLocal_Click);
+            Controls.Add(btnLocal);
 
             btnCancel = new Button();
             btnCancel.Text = "取消";
@@ -259,7 +275,7 @@ namespace PclInstaller {
             // 窗口太高时按屏幕可用高度缩小
             try {
                 // The window is kept shorter than the working area. For example, a working height
-                // of 1040 gives a limit of 970, so 548 fits. The limit never goes below 380.
+                // of 1040 gives a limit of 970, so 582 fits. The limit never goes below 380.
                 Rectangle wa = Screen.PrimaryScreen.WorkingArea;
                 int maxH = wa.Height - 70;   // 给标题栏和任务栏留一点空间
                 if (maxH < 380) maxH = 380;
@@ -714,8 +730,8 @@ namespace PclInstaller {
                         SetStatus(100, msg);
                     } catch (Exception ex) {
                         Log("运行库安装失败：" + ex.Message);
-                        MessageBox.Show(this, "运行库安装失败：" + ex.Message + "\r\n\r\n可以自己打开 https://dotnet.microsoft.com/download/dotnet 下载安装。",
-                            "失败", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                        BeginInvoke((MethodInvoker)delegate { MessageBox.Show(this, "运行库安装失败：" + ex.Message + "\r\n\r\n可以自己打开 https://dotnet.microsoft.com/download/dotnet 下载安装。",
+                            "失败", MessageBoxButtons.OK, MessageBoxIcon.Warning); });
                     }
                 } finally {
                     SetBusy(false);
@@ -1501,10 +1517,9 @@ namespace PclInstaller {
             string sc;
             VersionInfo ver = selectedVersion;
             if (ver == null) {
-                // A version built from the pick carries only Tag and Note. AssetUrl and
-                // AssetDigest stay unset, so a mirrored download of it is refused by MirrorAllowed
-                // and the direct download is checked as "unknown".
-                if (pick != null && pick.VersionTag.Length > 0) { ver = new VersionInfo(); ver.Tag = pick.VersionTag; ver.Note = pick.Note; }
+                // A version built from the pick carries its download URL and digest, as in the
+                // download-only path, so the download is checked against the release digest.
+                if (pick != null && pick.VersionTag.Length > 0) { ver = new VersionInfo(); ver.Tag = pick.VersionTag; ver.Note = pick.Note; ver.AssetUrl = pick.AssetUrl; ver.AssetDigest = pick.AssetDigest; }
                 else { ver = Core.GetLatestVersion(out sc); if (sc.Length > 0) Log("获取最新版本信息失败（" + sc + "），使用内置地址。"); }
             }
             Log("目标版本：" + ver.Tag + "（社区版），" + ver.Note + "，" + (Core.IsArm64() ? "ARM64" : "x64") + " 系统");
@@ -1613,14 +1628,15 @@ namespace PclInstaller {
             if (chkLaunch.Checked) {
                 go = true;
             } else {
-                go = MessageBox.Show(this, "安装完成！\r\n\r\n启动器位置：" + exe
+                // The question is asked on the UI thread, like every other dialog of the workers.
+                go = (DialogResult)Invoke((Func<DialogResult>)delegate { return MessageBox.Show(this, "安装完成！\r\n\r\n启动器位置：" + exe
                     + (info.Length > 0 ? "\r\n\r\n" + info : "")
                     + (summary.Length > 0 ? "\r\n\r\n【安装摘要】\r\n" + summary : "")
-                    + "\r\n\r\n现在打开 PCL 吗？", "安装完成", MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes;
+                    + "\r\n\r\n现在打开 PCL 吗？", "安装完成", MessageBoxButtons.YesNo, MessageBoxIcon.Information); }) == DialogResult.Yes;
             }
             if (go) {
                 try { Process.Start(new ProcessStartInfo(exe) { WorkingDirectory = dir }); } catch (Exception ex) {
-                    MessageBox.Show(this, "启动失败，可以自己到文件夹里双击 PCL.exe：" + ex.Message);
+                    BeginInvoke((MethodInvoker)delegate { MessageBox.Show(this, "启动失败，可以自己到文件夹里双击 PCL.exe：" + ex.Message); });
                 }
             }
         }
