@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
+using System.Threading;
 using System.Windows.Forms;
 
 namespace PclInstaller
@@ -57,8 +58,14 @@ namespace PclInstaller
         static void Cleanup(string[] args)
         {
             int pid;
+            // 按 pid 轮询（Mono 下 WaitForExit 不等非子进程）；进程没了 GetProcessById 会抛异常
             if (int.TryParse(args[1], out pid))
-                try { using (Process p = Process.GetProcessById(pid)) p.WaitForExit(); } catch { }
+                while (true)
+                {
+                    try { using (Process p = Process.GetProcessById(pid)) if (p.HasExited) break; }
+                    catch { break; }
+                    Thread.Sleep(300);
+                }
             for (int i = 2; i < args.Length; i++) Core.DeletePath(args[i], true);
         }
     }
