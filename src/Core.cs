@@ -612,7 +612,10 @@ namespace PclInstaller
             }
             else if (low.EndsWith(".exe"))
             {
-                File.Copy(file, Path.Combine(dir, Path.GetFileName(file)), true);
+                // 装的就是这个 exe（文件夹里可能还有别的版本）
+                string dest = Path.Combine(dir, Path.GetFileName(file));
+                File.Copy(file, dest, true);
+                return dest;
             }
             else if (low.EndsWith(".rar") || low.EndsWith(".7z"))
             {
@@ -910,7 +913,7 @@ namespace PclInstaller
                 if (VerifyHash(tmp, u.Sha256, out detail, out actual) != "ok") throw new Exception("下载的文件校验没通过：" + detail);
                 string sig = SignatureInfo(tmp);
                 if (!sig.StartsWith("有") && (AskProceedUnverified == null || !AskProceedUnverified(
-                        "新版本文件" + sig + "。\r\nSHA-256 和发布页公布的一致：" + actual + "\r\n\r\n仍然要更新吗？")))
+                        "新版本文件没有数字签名。\r\nSHA-256 和发布页公布的一致：" + actual + "\r\n\r\n仍然要更新吗？")))
                     throw new Exception("新版本没有数字签名，已取消更新。");
                 if (File.Exists(old)) File.Delete(old);
                 File.Move(self, old);

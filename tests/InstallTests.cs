@@ -74,7 +74,9 @@ namespace PclInstaller.Tests
             Assert.Equal("ok", Core.VerifyHash(file, ver.AssetDigest, out detail, out actual));
             file = Core.NormalizeDownloadedName(file, urls[0]);
             Assert.Equal("PCL2_CE_x64.exe", Path.GetFileName(file));
+            // over an official install the community exe is the one installed
             string dir = Stub.NewDir();
+            File.WriteAllText(Path.Combine(dir, "Plain Craft Launcher 2.exe"), "x");
             Assert.Equal(Path.Combine(dir, "PCL2_CE_x64.exe"), Core.InstallPackage(file, dir, null));
         }
 
