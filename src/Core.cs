@@ -255,7 +255,6 @@ namespace PclInstaller
         static object HttpJson(string url, string postJson, bool direct)
         {
             HttpWebRequest r = NewRequest(url, direct);
-            r.Accept = "application/json";
             if (postJson != null)
             {
                 r.Method = "POST";
