@@ -160,16 +160,15 @@ namespace PclInstaller
 
         public static Icon AppIcon() { return Icon.ExtractAssociatedIcon(ProgramPath()); }
 
-        static string TempDir()
-        {
-            string d = Path.Combine(Path.GetTempPath(), "PCL-Setup");
-            Directory.CreateDirectory(d);
-            return d;
-        }
-
+        // 日志和下载临时文件都在 %TEMP%\PCL-Setup
         public static string LogPath() { return Path.Combine(Path.GetTempPath(), "PCL-Setup", "安装日志.log"); }
 
-        public static string TempFile(string ext) { return Path.Combine(TempDir(), Guid.NewGuid().ToString("N") + ext); }
+        public static string TempFile(string ext)
+        {
+            string d = Path.GetDirectoryName(LogPath());
+            Directory.CreateDirectory(d);
+            return Path.Combine(d, Guid.NewGuid().ToString("N") + ext);
+        }
 
         public static string AgreementPath()
         {

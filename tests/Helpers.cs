@@ -75,11 +75,9 @@ namespace PclInstaller.Tests
 
         public static void Click(Control parent, string text)
         {
-            foreach (Control c in parent.Controls)
-            {
-                if (c is Button && c.Text == text) { ((Button)c).PerformClick(); return; }
-            }
-            throw new Exception("no button " + text + " on " + parent.GetType().Name);
+            Button b = Find<Button>(parent, x => x.Text == text);
+            if (b == null) throw new Exception("no button " + text + " on " + parent.GetType().Name);
+            b.PerformClick();
         }
 
         public static T Find<T>(Control parent, Predicate<T> match) where T : Control
