@@ -16,12 +16,12 @@ namespace PclInstaller
             var fontName = Core.PickFontFamily();
 
             Text = "制作人";
-            ClientSize = new Size(920, 440);
+            ClientSize = new Size(1000, 440);
             StartPosition = FormStartPosition.CenterParent;
             FormBorderStyle = FormBorderStyle.Sizable;
             MaximizeBox = true;
             MinimizeBox = false;
-            MinimumSize = new Size(900, 320);
+            MinimumSize = new Size(1020, 320);
             Font = new Font(fontName, 10f);
             AutoScaleMode = AutoScaleMode.Dpi;
             // Layout numbers are in 96-DPI pixels. Dpi mode scales them on higher-DPI screens.
@@ -43,7 +43,7 @@ namespace PclInstaller
             box.SelectionStart = 0;
             box.SelectionLength = 0;
             box.Location = new Point(16, 14);
-            // The box fills the form above the button row. At 920x440 it is 888 wide (16px side
+            // The box fills the form above the button row. At 1000x440 it is 968 wide (16px side
             // margins) and 440 - 14 - 44 - 14 = 368 tall. With all four anchors it grows with the
             // form.
             box.Size = new Size(ClientSize.Width - 32, ClientSize.Height - 14 - 44 - 14);

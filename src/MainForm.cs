@@ -1105,8 +1105,9 @@ namespace PclInstaller {
                     + "\r\n（游戏和存档不受影响；更新失败也不影响当前版本继续使用）";
                 return AskChoice(title, msg, new string[] { "立即更新", "以后再说", "打开下载页看看" });
             });
-            // Answer 1 stores the skipped version, and answer 2 only opens the page. Answer 0
-            // falls through to the download below.
+            // Answer 1 stores the skipped version, and answer 2 only opens the page. Closing the
+            // dialog (-1) does neither. Answer 0 falls through to the download below.
+            if (ch < 0) return;
             if (ch == 1) { Core.SetConfig("SkippedUpdate", u.Version); Log("已跳过 " + verText + " 的更新提示（下次新版还会提醒）。"); return; }
             if (ch == 2) {
                 try { Process.Start(Core.UpdateSiteUrl()); } catch (Exception ex) { Log("打开下载页失败：" + Core.Short(ex.Message)); }

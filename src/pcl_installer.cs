@@ -307,6 +307,7 @@ namespace PclInstaller
             // payment code.
             this.AcceptButton = bNo;
             this.CancelButton = bNo;
+            this.ActiveControl = bNo;
         }
     }
     public class SponsorQrForm : AppForm

@@ -80,6 +80,14 @@ namespace PclInstaller.Tests
             b.PerformClick();
         }
 
+        // Closes a form a few seconds later, once the worker that asked has finished.
+        public static void CloseLater(Form f)
+        {
+            System.Windows.Forms.Timer later = new System.Windows.Forms.Timer { Interval = 3000 };
+            later.Tick += delegate { later.Stop(); f.Close(); };
+            later.Start();
+        }
+
         public static T Find<T>(Control parent, Predicate<T> match) where T : Control
         {
             foreach (Control c in parent.Controls)

@@ -38,6 +38,24 @@ namespace PclInstaller.Tests
         }
 
         [Fact]
+        public void MainWindowInstallsAndAsksWhetherToOpenTheLauncher()
+        {
+            Stub.Point();
+            string dir = Stub.NewDir();
+            Core.SetConfig("InstallDir", dir);
+            Core.SetConfig("SkippedUpdate", "v2.13");
+            MainForm main = null;
+            var seen = Ui.Run(delegate { main = new MainForm(); Application.Run(main); }, delegate(Form f)
+            {
+                if (f is MainForm) { Ui.Click(f, "① 自动下载并安装（推荐）"); return; }
+                Ui.Click(f, "No");   // the .NET Framework question, then the one at the end
+                if (f.Text == "安装完成") Ui.CloseLater(main);
+            });
+            Assert.Equal(new[] { "MainForm", "MessageBoxForm", "MessageBoxForm" }, seen.ToArray());
+            Assert.True(File.Exists(Path.Combine(dir, "Plain Craft Launcher 2.exe")));
+        }
+
+        [Fact]
         public void FailingShareFallsBackToCommunityAndAPastedLinkIsRemembered()
         {
             Stub.Point("afdian.com");

@@ -92,7 +92,14 @@ namespace PclInstaller.Tests
         public void CreditsDialogsShowTheTextsAndTheProgramsOwnSource()
         {
             using (CreditsForm f = new CreditsForm())
+            {
                 Assert.Contains("PCL", Ui.Find<TextBox>(f, t => true).Text);
+                // the close button stays clear of the sponsor button, also at the smallest size
+                Button close = Ui.Find<Button>(f, b => b.Text == "关闭"), sponsor = Ui.Find<Button>(f, b => b.Text == "赞助作者");
+                Assert.True(close.Left > sponsor.Right);
+                f.Size = f.MinimumSize;
+                Assert.True(close.Left > sponsor.Right, close.Left + " " + sponsor.Right);
+            }
             using (AgreementForm f = new AgreementForm(false))
                 Assert.Equal(Core.AgreementText.Replace("\n", "\r\n"), Ui.Find<TextBox>(f, t => true).Text);
             using (DisclaimerForm f = new DisclaimerForm())

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Windows.Forms;
 using PclInstaller;
 using Xunit;
 
@@ -77,6 +78,17 @@ namespace PclInstaller.Tests
             Assert.Contains("SHA-256", msg);
             Assert.Equal(before, Core.Sha256File(self));
             Assert.False(File.Exists(self + ".old"));
+            // the main window's new-version dialog closed with its close button neither skips nor updates
+            MainForm main = null;
+            var seen = Ui.Run(delegate { main = new MainForm(); Application.Run(main); }, delegate(Form f)
+            {
+                if (f is MainForm) return;
+                f.Close();
+                Ui.CloseLater(main);
+            });
+            Assert.Equal(new[] { "MainForm", "Form" }, seen.ToArray());
+            Assert.Equal("", Core.GetConfig("SkippedUpdate", ""));
+            Assert.Equal(before, Core.Sha256File(self));
         }
 
         [Fact]
