@@ -540,14 +540,14 @@ namespace PclInstaller {
         List<PickItem> BuildPickItems(out string err) {
             List<PickItem> list = new List<PickItem>();
             err = "";
-            string off = "";
+            string officialErr = "";
             try {
                 string sc;
-                var files = Core.GetOfficialFiles(out sc, out off);
+                var files = Core.GetOfficialFiles(out sc, out officialErr);
                 // Only .zip entries from the share become choices. Other files on it are never
                 // offered.
                 for (int i = 0; i < files.Count; i++) if (files[i].Tag.ToLowerInvariant().EndsWith(".zip")) { list.Add(files[i]); }
-            } catch (Exception ex) { off = Core.Short(ex.Message); }
+            } catch (Exception ex) { officialErr = Core.Short(ex.Message); }
             string e;
             List<VersionInfo> vs = Core.GetVersions(out e);
             for (int i = 0; i < vs.Count; i++) {
@@ -565,7 +565,7 @@ namespace PclInstaller {
             if (e.Length > 0) err = e;
             // Both errors are joined into one string. For example, "timeout" and "403" become
             // "timeout；官方原版列表：403".
-            if (off.Length > 0) err = (err.Length > 0 ? err + "；" : "") + "官方原版列表：" + off;
+            if (officialErr.Length > 0) err = (err.Length > 0 ? err + "；" : "") + "官方原版列表：" + officialErr;
             return list;
         }
 
@@ -724,8 +724,7 @@ namespace PclInstaller {
                 try {
                     string msg;
                     try {
-                        Report rep = delegate(int p, string d) { SetStatus(p, d); };
-                        Core.InstallRuntime(missing, rep, out msg);
+                        Core.InstallRuntime(missing, delegate(int p, string d) { SetStatus(p, d); }, out msg);
                         Log(msg);
                         SetStatus(100, msg);
                     } catch (Exception ex) {
@@ -786,13 +785,13 @@ namespace PclInstaller {
 
             // 只删启动器时，先列出将要删除的启动器文件，让用户确认
             if (doPcl && !deleteAll) {
-                List<string> rules = Core.ListLauncherFiles(dir);
-                if (rules.Count > 0) {
+                List<string> launcherFiles = Core.ListLauncherFiles(dir);
+                if (launcherFiles.Count > 0) {
                     string list = "";
                     // At most 12 names are shown. With 15 files, the rest appear as "...（还有 3 个）".
-                    for (int i = 0; i < rules.Count && i < 12; i++) list += "\r\n  " + rules[i];
-                    if (rules.Count > 12) list += "\r\n  ...（还有 " + (rules.Count - 12) + " 个）";
-                    if (MessageBox.Show(this, "将删掉这 " + rules.Count + " 个启动器文件：" + list
+                    for (int i = 0; i < launcherFiles.Count && i < 12; i++) list += "\r\n  " + launcherFiles[i];
+                    if (launcherFiles.Count > 12) list += "\r\n  ...（还有 " + (launcherFiles.Count - 12) + " 个）";
+                    if (MessageBox.Show(this, "将删掉这 " + launcherFiles.Count + " 个启动器文件：" + list
                         + "\r\n\r\n" + (recycle ? "（会放进回收站，可以恢复）" : "（直接永久删除）")
                         + "\r\n\r\n游戏和存档不动。确定吗？", "确认删除清单", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
                 }
@@ -1114,16 +1113,16 @@ namespace PclInstaller {
                 return;
             }
             Log("开始下载 " + verText + " ...");
-            string msg2; string newFile;
+            string resultMsg; string newFile;
             // This runs on the background thread. Only the result dialog is marshalled to the UI.
-            bool ok = Core.ApplyUpdate(u, delegate(int p, string d) { SetStatus(p, d); }, out msg2, out newFile);
-            Log(msg2);
+            bool ok = Core.ApplyUpdate(u, delegate(int p, string d) { SetStatus(p, d); }, out resultMsg, out newFile);
+            Log(resultMsg);
             Invoke((MethodInvoker)delegate {
                 if (!ok) {
-                    MessageBox.Show(this, msg2, "更新失败", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    MessageBox.Show(this, resultMsg, "更新失败", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     return;
                 }
-                DialogResult dr = MessageBox.Show(this, msg2 + "\r\n\r\n要打开它所在的文件夹吗？", "更新完成",
+                DialogResult dr = MessageBox.Show(this, resultMsg + "\r\n\r\n要打开它所在的文件夹吗？", "更新完成",
                     MessageBoxButtons.YesNo, MessageBoxIcon.Information);
                 if (dr != DialogResult.Yes) return;
                 try { Process.Start("explorer.exe", "/select,\"" + newFile + "\""); } catch (Exception ex) {
@@ -1197,16 +1196,16 @@ namespace PclInstaller {
                         // still on the share, the first zip in the returned list is used.
                         for (int zi = 0; zi < zips.Count; zi++) if (zips[zi].Fid == pick.Fid || zips[zi].Tag == pick.Tag) { fpick = zips[zi]; break; }
                         if (fpick == null) fpick = zips[0];
-                        string u = Core.GetOfficialDownloadUrl(sc, fpick.Fid);
+                        string url = Core.GetOfficialDownloadUrl(sc, fpick.Fid);
                         string file = Core.TempFile(".zip");
                         SetStatus(0, "正在从官方网盘下载...");
-                        Core.DownloadOfficial(u, file, delegate(int p, string d) { SetStatus(p, d); });
+                        Core.DownloadOfficial(url, file, delegate(int p, string d) { SetStatus(p, d); });
                         Log("官方网盘分享者：" + (Core.OfficialShareAuthor.Length > 0 ? Core.OfficialShareAuthor : "未知"));
-                        string bk = Core.VersionKeyFromFileName(fpick.Tag);
+                        string key = Core.VersionKeyFromFileName(fpick.Tag);
                         // The expected hash is looked up by the version key taken from the file
                         // name. A version missing from the table gives null, which
                         // VerifyDownloaded treats as "unknown".
-                        string expect = Core.OfficialZipSha.ContainsKey(bk) ? Core.OfficialZipSha[bk] : null;
+                        string expect = Core.OfficialZipSha.ContainsKey(key) ? Core.OfficialZipSha[key] : null;
                         if (!VerifyDownloaded(file, expect, "官方安装包"))
                             throw new Exception("已取消（哈希校验未通过）");
                         saved = Path.Combine(saveDir, fpick.Tag);
@@ -1227,15 +1226,15 @@ namespace PclInstaller {
                             Log("直连失败：" + Core.Short(ex.Message));
                             if (!AskUseProxy(Core.Short(ex.Message)))
                                 throw new Exception("直连下载失败，且没有使用加速镜像：" + ex.Message);
-                            var mirrored2 = new List<string>();
-                            var pl = Core.ProxyList();
+                            var mirroredUrls = new List<string>();
+                            var proxies = Core.ProxyList();
                             // Mirror URLs are every proxy prefix in front of every direct URL,
                             // ordered URL first. For example, 2 direct URLs and 3 proxies give 6
                             // attempts: all proxies for the first URL, then all for the second.
                             for (int bi = 0; bi < urls.Count; bi++)
-                                for (int pi = 0; pi < pl.Count; pi++)
-                                    mirrored2.Add(pl[pi] + urls[bi]);
-                            used = TryDownload(mirrored2, file, "正在用加速镜像下载");
+                                for (int pi = 0; pi < proxies.Count; pi++)
+                                    mirroredUrls.Add(proxies[pi] + urls[bi]);
+                            used = TryDownload(mirroredUrls, file, "正在用加速镜像下载");
                             mirrored = true;
                         }
                         // This runs before the hash check. A mirrored download whose version has
@@ -1352,10 +1351,9 @@ namespace PclInstaller {
                         }
                         if (choice == "community") { InstallCommunity(pick); return; }
                         if (choice == "manual") {
-                            Func<string> askFn = delegate { return AskShareId(); };
                             // This runs on the worker thread, so the link dialog is shown through
                             // Invoke on the UI thread. The worker blocks until the user answers.
-                            string share = (string)Invoke(askFn);
+                            string share = (string)Invoke((Func<string>)AskShareId);
                             // An empty ID means the dialog was cancelled or no ID was recognised.
                             // Either way the user is asked again, and no retry is made with an
                             // unchanged setup.
@@ -1515,13 +1513,13 @@ namespace PclInstaller {
         // 下载并安装：社区版 GitHub 官方仓库（需要 .NET 10 桌面运行时）
         // pick 为 null 且没选版本时 -> 用社区版最新版（官方原版失败后改用社区版时用）
         void InstallCommunity(PickItem pick) {
-            string sc;
+            string err;
             VersionInfo ver = selectedVersion;
             if (ver == null) {
                 // A version built from the pick carries its download URL and digest, as in the
                 // download-only path, so the download is checked against the release digest.
                 if (pick != null && pick.VersionTag.Length > 0) { ver = new VersionInfo(); ver.Tag = pick.VersionTag; ver.Note = pick.Note; ver.AssetUrl = pick.AssetUrl; ver.AssetDigest = pick.AssetDigest; }
-                else { ver = Core.GetLatestVersion(out sc); if (sc.Length > 0) Log("获取最新版本信息失败（" + sc + "），使用内置地址。"); }
+                else { ver = Core.GetLatestVersion(out err); if (err.Length > 0) Log("获取最新版本信息失败（" + err + "），使用内置地址。"); }
             }
             Log("目标版本：" + ver.Tag + "（社区版），" + ver.Note + "，" + (Core.IsArm64() ? "ARM64" : "x64") + " 系统");
             string missing = Core.CheckRuntime(ver.Note);
@@ -1550,13 +1548,13 @@ namespace PclInstaller {
                 // 问用户是否改用加速镜像（没有官方哈希时后面会拒绝安装，防止静默装恶意文件）
                 if (!AskUseProxy(Core.Short(ex.Message)))
                     throw new Exception("直连下载失败，且没有使用加速镜像：" + ex.Message);
-                var mirroredWork = new List<string>();
+                var mirroredUrls = new List<string>();
                 var proxies = Core.ProxyList();
                 for (int k = 0; k < urls.Count; k++)
                     for (int p = 0; p < proxies.Count; p++)
-                        mirroredWork.Add(proxies[p] + urls[k]);
+                        mirroredUrls.Add(proxies[p] + urls[k]);
                 Log("改用 " + proxies.Count + " 个加速镜像尝试下载（下载后会校验官方哈希）。");
-                used = TryDownload(mirroredWork, file, "正在用加速镜像下载");
+                used = TryDownload(mirroredUrls, file, "正在用加速镜像下载");
                 mirrored = true;
             }
             // Same rule as in the download-only path. A mirror plus a missing digest stops here,
@@ -1570,10 +1568,9 @@ namespace PclInstaller {
             // The file is renamed only after the hash has been checked, so verification always ran
             // on the temp file as downloaded.
             file = Core.NormalizeDownloadedName(file, used);
-            string exe = file;
             Log("下载完成：" + Path.GetFileName(file) + "，" + (new FileInfo(file).Length / 1048576.0).ToString("0.0") + " MB");
             SetStatus(-1, "正在安装到：" + txtDir.Text.Trim());
-            string finalExe = Core.InstallPackage(exe, txtDir.Text.Trim(), delegate(int p, string d) { SetStatus(p, d); });
+            string finalExe = Core.InstallPackage(file, txtDir.Text.Trim(), delegate(int p, string d) { SetStatus(p, d); });
             lastSource = "PCL 社区版 GitHub 官方仓库" + (mirrored ? "（经第三方加速镜像，已校验哈希）" : "（直连）");
             lastVersionTag = "PCL 社区版 " + ver.Tag; lastExe = finalExe;
             Log("安装完成，主程序：" + finalExe);
