@@ -269,16 +269,16 @@ namespace PclInstaller
         static string ToJson(object o) { return new JavaScriptSerializer().Serialize(o); }
 
         // 在 JSON 对象里取一个键（不存在时为 null）
-        static object J(object o, string key)
+        static object Field(object o, string key)
         {
             IDictionary<string, object> d = o as IDictionary<string, object>;
             object v;
             return d != null && d.TryGetValue(key, out v) ? v : null;
         }
 
-        static string S(object o) { return o == null ? "" : Convert.ToString(o, CultureInfo.InvariantCulture); }
+        static string AsText(object o) { return o == null ? "" : Convert.ToString(o, CultureInfo.InvariantCulture); }
 
-        static object[] A(object o) { return o as object[] ?? new object[0]; }
+        static object[] AsArray(object o) { return o as object[] ?? new object[0]; }
 
         public static string DiagHttpGet(string url, bool direct, out long ms)
         {
@@ -392,23 +392,23 @@ namespace PclInstaller
                 string id = GetConfig("OfficialShareId", "");
                 if (id.Length == 0)
                 {
-                    id = ExtractShareId(S(J(J(J(HttpJson(NoticeUrl, null, true), "data"), "post"), "content")));
+                    id = ExtractShareId(AsText(Field(Field(Field(HttpJson(NoticeUrl, null, true), "data"), "post"), "content")));
                     if (id.Length == 0) throw new Exception("官方公告里没有找到网盘分享链接");
                 }
                 Dictionary<string, object> body = new Dictionary<string, object>();
                 body["pwd_id"] = id; body["passcode"] = "";
-                object tk = J(HttpJson(ShareApi + "token", ToJson(body), true), "data");
-                string st = S(J(tk, "stoken"));
+                object tk = Field(HttpJson(ShareApi + "token", ToJson(body), true), "data");
+                string st = AsText(Field(tk, "stoken"));
                 if (st.Length == 0) throw new Exception("分享链接已失效（没拿到访问令牌）");
-                OfficialShareAuthor = S(J(J(tk, "author"), "nick_name"));
-                object det = J(HttpJson(ShareApi + "detail?pwd_id=" + Uri.EscapeDataString(id) + "&stoken=" + Uri.EscapeDataString(st) + "&pdir_fid=0", null, true), "data");
-                foreach (object f in A(J(det, "list")))
+                OfficialShareAuthor = AsText(Field(Field(tk, "author"), "nick_name"));
+                object det = Field(HttpJson(ShareApi + "detail?pwd_id=" + Uri.EscapeDataString(id) + "&stoken=" + Uri.EscapeDataString(st) + "&pdir_fid=0", null, true), "data");
+                foreach (object f in AsArray(Field(det, "list")))
                 {
                     PickItem p = new PickItem();
                     p.Official = true;
-                    p.Tag = S(J(f, "file_name"));
-                    p.Fid = S(J(f, "fid"));
-                    long size; long.TryParse(S(J(f, "size")), out size); p.Size = size;
+                    p.Tag = AsText(Field(f, "file_name"));
+                    p.Fid = AsText(Field(f, "fid"));
+                    long size; long.TryParse(AsText(Field(f, "size")), out size); p.Size = size;
                     p.VersionTag = VersionKeyFromFileName(p.Tag);
                     p.Note = ".NET Framework 4.8";
                     list.Add(p);
@@ -431,9 +431,9 @@ namespace PclInstaller
             Dictionary<string, object> body = new Dictionary<string, object>();
             body["fids"] = new string[] { fid };
             object d = HttpJson(ShareApi + "download?pwd_id=" + Uri.EscapeDataString(p[0]) + "&stoken=" + Uri.EscapeDataString(p[1]), ToJson(body), true);
-            object[] arr = A(J(d, "data"));
-            string url = arr.Length > 0 ? S(J(arr[0], "download_url")) : "";
-            if (url.Length == 0) throw new Exception("官方网盘没有给出下载地址" + (S(J(d, "message")).Length > 0 ? "：" + S(J(d, "message")) : ""));
+            object[] arr = AsArray(Field(d, "data"));
+            string url = arr.Length > 0 ? AsText(Field(arr[0], "download_url")) : "";
+            if (url.Length == 0) throw new Exception("官方网盘没有给出下载地址" + (AsText(Field(d, "message")).Length > 0 ? "：" + AsText(Field(d, "message")) : ""));
             return url;
         }
 
@@ -452,20 +452,20 @@ namespace PclInstaller
             try
             {
                 bool arm = IsArm64();
-                foreach (object r in A(HttpJson("https://api.github.com/repos/" + CeRepo + "/releases", null, false)))
+                foreach (object r in AsArray(HttpJson("https://api.github.com/repos/" + CeRepo + "/releases", null, false)))
                 {
                     VersionInfo v = new VersionInfo();
-                    v.Tag = S(J(r, "tag_name"));
-                    v.Beta = J(r, "prerelease") is bool && (bool)J(r, "prerelease");
-                    Match m = Regex.Match(S(J(r, "body")), @"\.NET\s*(\d+)");
+                    v.Tag = AsText(Field(r, "tag_name"));
+                    v.Beta = Field(r, "prerelease") is bool && (bool)Field(r, "prerelease");
+                    Match m = Regex.Match(AsText(Field(r, "body")), @"\.NET\s*(\d+)");
                     v.Note = ".NET " + (m.Success ? m.Groups[1].Value : "10") + " 桌面运行时";
-                    foreach (object a in A(J(r, "assets")))
+                    foreach (object a in AsArray(Field(r, "assets")))
                     {
-                        string n = S(J(a, "name"));
+                        string n = AsText(Field(a, "name"));
                         if (n.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) && n.IndexOf(arm ? "arm64" : "x64", StringComparison.OrdinalIgnoreCase) >= 0)
                         {
-                            v.AssetUrl = S(J(a, "browser_download_url"));
-                            v.AssetDigest = S(J(a, "digest"));
+                            v.AssetUrl = AsText(Field(a, "browser_download_url"));
+                            v.AssetDigest = AsText(Field(a, "digest"));
                             break;
                         }
                     }
@@ -497,16 +497,16 @@ namespace PclInstaller
 
         public static PickItem GetDefaultPick(out string err)
         {
-            string sc, off;
-            foreach (PickItem f in GetOfficialFiles(out sc, out off))
+            string sc, officialErr;
+            foreach (PickItem f in GetOfficialFiles(out sc, out officialErr))
                 if (f.Tag.ToLowerInvariant().EndsWith(".zip")) { err = ""; return f; }
-            string ve;
-            VersionInfo v = GetLatestVersion(out ve);
+            string versionErr;
+            VersionInfo v = GetLatestVersion(out versionErr);
             PickItem p = new PickItem();
             p.Tag = "PCL 社区版 " + v.Tag;
             p.VersionTag = v.Tag; p.Note = v.Note; p.Ver = v;
             p.AssetUrl = v.AssetUrl; p.AssetDigest = v.AssetDigest;
-            err = off.Length > 0 ? off : "官方网盘里没有找到安装包";
+            err = officialErr.Length > 0 ? officialErr : "官方网盘里没有找到安装包";
             return p;
         }
 
@@ -865,14 +865,14 @@ namespace PclInstaller
             {
                 object r = HttpJson("https://api.github.com/repos/" + UpdateRepo + "/releases/latest", null, false);
                 UpdateInfo u = new UpdateInfo();
-                u.Version = S(J(r, "tag_name"));
-                u.VersionText = S(J(r, "name"));
-                u.Notes = S(J(r, "body"));
-                foreach (object a in A(J(r, "assets")))
-                    if (S(J(a, "name")).EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
+                u.Version = AsText(Field(r, "tag_name"));
+                u.VersionText = AsText(Field(r, "name"));
+                u.Notes = AsText(Field(r, "body"));
+                foreach (object a in AsArray(Field(r, "assets")))
+                    if (AsText(Field(a, "name")).EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
                     {
-                        u.Url = S(J(a, "browser_download_url"));
-                        u.Sha256 = Regex.Replace(S(J(a, "digest")), "^sha256:", "", RegexOptions.IgnoreCase);
+                        u.Url = AsText(Field(a, "browser_download_url"));
+                        u.Sha256 = Regex.Replace(AsText(Field(a, "digest")), "^sha256:", "", RegexOptions.IgnoreCase);
                         break;
                     }
                 if (u.Version.Length == 0) throw new Exception("发布信息里没有版本号");
@@ -945,7 +945,7 @@ namespace PclInstaller
                     StringBuilder sb = new StringBuilder("已把 PCL 的下载源改成官方源：\r\n");
                     foreach (string n in new string[] { "ToolDownloadSource", "ToolDownloadVersion" })
                     {
-                        string was = S(k.GetValue(n));
+                        string was = AsText(k.GetValue(n));
                         k.SetValue(n, "2");
                         sb.Append("  " + n + "：" + (was.Length > 0 ? was : "未设置") + " → 2\r\n");
                     }

@@ -16,12 +16,12 @@ namespace PclInstaller.Tests
         public void OfficialPackageFromTheShareInstallsTheLauncher()
         {
             Stub.Point();
-            string err, sc, off;
+            string err, sc, officialErr;
             PickItem pick = Core.GetDefaultPick(out err);
             Assert.True(pick.Official);
             Assert.Equal("", err);
             Assert.Equal("2.12.0-20260506-c80f87b", Core.VersionKeyFromFileName(pick.Tag));
-            List<PickItem> files = Core.GetOfficialFiles(out sc, out off);
+            List<PickItem> files = Core.GetOfficialFiles(out sc, out officialErr);
             string file = Core.TempFile(".zip");
             Core.DownloadOfficial(Core.GetOfficialDownloadUrl(sc, pick.Fid), file, null);
             Assert.Equal(pick.Size, new FileInfo(file).Length);
