@@ -116,15 +116,15 @@ namespace PclInstaller
             };
             Controls.Add(btnSponsor);
 
-            var btn = new Button { Text = "关闭", Size = new Size(100, 32) };
-            btn.Location = new Point(ClientSize.Width - 16 - 100, ClientSize.Height - 44);
-            btn.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
+            var btnClose = new Button { Text = "关闭", Size = new Size(100, 32) };
+            btnClose.Location = new Point(ClientSize.Width - 16 - 100, ClientSize.Height - 44);
+            btnClose.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
             // Closing the form returns OK. It is both Accept and Cancel, so Enter and Esc also
             // close it.
-            btn.DialogResult = DialogResult.OK;
-            Controls.Add(btn);
-            AcceptButton = btn;
-            CancelButton = btn;
+            btnClose.DialogResult = DialogResult.OK;
+            Controls.Add(btnClose);
+            AcceptButton = btnClose;
+            CancelButton = btnClose;
         }
     }
 }

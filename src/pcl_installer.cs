@@ -218,7 +218,7 @@ namespace PclInstaller
                     // The text is saved as UTF-8 so the Chinese comments and strings in the source
                     // survive. A failed write is reported in a message box and does not crash the
                     // form.
-                    try { File.WriteAllText(sfd.FileName, src, Encoding.UTF8); MessageBox.Show(this, "已保存到：" + "\r\n" + sfd.FileName, "保存成功", MessageBoxButtons.OK, MessageBoxIcon.Information); }
+                    try { File.WriteAllText(sfd.FileName, src, Encoding.UTF8); MessageBox.Show(this, "已保存到：\r\n" + sfd.FileName, "保存成功", MessageBoxButtons.OK, MessageBoxIcon.Information); }
                     catch (Exception ex) { MessageBox.Show(this, "保存失败：" + ex.Message, "失败", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
                 }
             };
@@ -248,7 +248,7 @@ namespace PclInstaller
             return Core.PickFontFamily();
         }
     }
-        public class SponsorForm : AppForm
+    public class SponsorForm : AppForm
     {
         public SponsorForm()
         {
